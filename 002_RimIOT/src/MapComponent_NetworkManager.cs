@@ -678,9 +678,8 @@ namespace RimIOT
             if (!slotGroup.Settings.AllowedToAccept(thing)) return true;
 
             var currentPri = summary.priority;
-            for (int i = 0; i < net.connectedContainers.Count; i++)
+            foreach (var other in net.connectedContainers)
             {
-                var other = net.connectedContainers[i];
                 if (other == container) continue;
                 var otherSummary = net.GetSummary(other);
                 if (otherSummary == null || otherSummary.isFull) continue;
@@ -720,9 +719,9 @@ namespace RimIOT
             if (net == null) return false;
             if (net.FindClosestPoweredInterface(IntVec3.Zero, null, out _) != null)
                 return true;
-            for (int i = 0; i < net.inputConnectors.Count; i++)
+            foreach (var connector in net.inputConnectors)
             {
-                var comp = net.inputConnectors[i].TryGetComp<CompPowerTrader>();
+                var comp = connector.TryGetComp<CompPowerTrader>();
                 if (comp != null && comp.PowerOn) return true;
             }
             return false;
