@@ -59,6 +59,10 @@ namespace RimIOT
         /// </summary>
         private readonly HashSet<Building> bfsVisited = new HashSet<Building>();
         private readonly Queue<Building> bfsQueue = new Queue<Building>();
+        /// <summary>
+        /// One entry per adapter subscribed by the last rebuild; each drops that subscription.
+        /// </summary>
+        private readonly List<Action> adapterUnsubscribers = new List<Action>();
 
         public MapComponent_NetworkManager(Map map) : base(map) { }
 
@@ -112,6 +116,7 @@ namespace RimIOT
             buildingToNetwork.Clear();
             containerToNetwork.Clear();
             bfsVisited.Clear();
+            UnsubscribeAdapters();
 
             var registry = Current.Game.GetComponent<GameComponent_NetworkRegistry>();
 
@@ -215,6 +220,9 @@ namespace RimIOT
                     }
                 }
 
+                foreach (var c in net.connectedContainers)
+                    SubscribeAdapter(c);
+
                 DetectConnectorConflicts(net);
                 net.RebuildInterfaceCache();
                 net.RebuildContainerSummaries();
@@ -258,6 +266,38 @@ namespace RimIOT
                     cip?.RecalculatePowerDraw(net.CableCount);
                 }
             }
+
+            // Metadata of networks found on no map is dropped.
+            if (registry != null)
+            {
+                var activeIds = new HashSet<string>();
+                foreach (var m in Find.Maps)
+                {
+                    var manager = m.GetComponent<MapComponent_NetworkManager>();
+                    if (manager == null) continue;
+                    foreach (var n in manager.networks) activeIds.Add(n.networkId);
+                }
+                registry.PruneOrphanedNetworks(activeIds);
+            }
+        }
+
+        /// <summary>
+        /// Routes the container's add and remove events, through its adapter, to OnItemAdded and
+        /// OnItemRemoved.
+        /// </summary>
+        private void SubscribeAdapter(ISlotGroupParent container)
+        {
+            var adapter = StorageAdapterFactory.Create(container);
+            Action<Thing> added = t => OnItemAdded(t, container);
+            Action<Thing> removed = t => OnItemRemoved(t, container);
+            adapter.Subscribe(added, removed);
+            adapterUnsubscribers.Add(() => adapter.Unsubscribe(added, removed));
+        }
+
+        private void UnsubscribeAdapters()
+        {
+            foreach (var unsubscribe in adapterUnsubscribers) unsubscribe();
+            adapterUnsubscribers.Clear();
         }
 
         /// <summary>
@@ -733,6 +773,7 @@ namespace RimIOT
         public override void MapRemoved()
         {
             base.MapRemoved();
+            UnsubscribeAdapters();
             networks.Clear();
             buildingToNetwork.Clear();
             containerToNetwork.Clear();
