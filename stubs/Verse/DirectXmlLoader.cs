@@ -31,31 +31,8 @@ namespace Verse
         public static List<Def> LoadDefsFrom(string folder)
         {
             List<Def> defs = new List<Def>();
-            string directory = Path.Combine(folder, "Defs");
-            if (!Directory.Exists(directory))
+            foreach ((XmlElement root, string file) in RootsIn(Path.Combine(folder, "Defs"), "Defs", "DirectXmlLoader"))
             {
-                return defs;
-            }
-            string[] files = Directory.GetFiles(directory, "*.xml", SearchOption.AllDirectories);
-            Array.Sort(files, StringComparer.Ordinal);
-            foreach (string file in files)
-            {
-                XmlDocument document = new XmlDocument();
-                try
-                {
-                    document.Load(file);
-                }
-                catch (XmlException e)
-                {
-                    Log.Error("DirectXmlLoader: could not parse " + file + ": " + e.Message);
-                    continue;
-                }
-                XmlElement root = document.DocumentElement;
-                if (root == null || root.Name != "Defs")
-                {
-                    Log.Error("DirectXmlLoader: " + file + " has no <Defs> root element.");
-                    continue;
-                }
                 foreach (XmlNode node in root.ChildNodes)
                 {
                     if (node is XmlElement element)
@@ -69,6 +46,37 @@ namespace Verse
                 }
             }
             return defs;
+        }
+
+        /// <summary>The root element of each XML file below the directory, in file name order; files that fail to parse or have another root are logged and skipped.</summary>
+        internal static IEnumerable<(XmlElement, string)> RootsIn(string directory, string rootName, string who)
+        {
+            if (!Directory.Exists(directory))
+            {
+                yield break;
+            }
+            string[] files = Directory.GetFiles(directory, "*.xml", SearchOption.AllDirectories);
+            Array.Sort(files, StringComparer.Ordinal);
+            foreach (string file in files)
+            {
+                XmlDocument document = new XmlDocument();
+                try
+                {
+                    document.Load(file);
+                }
+                catch (XmlException e)
+                {
+                    Log.Error(who + ": could not parse " + file + ": " + e.Message);
+                    continue;
+                }
+                XmlElement root = document.DocumentElement;
+                if (root == null || root.Name != rootName)
+                {
+                    Log.Error(who + ": " + file + " has no <" + rootName + "> root element.");
+                    continue;
+                }
+                yield return (root, file);
+            }
         }
 
         private static Def LoadDef(XmlElement element, string file)

@@ -15,30 +15,8 @@ namespace Verse
         public static void LoadKeyedFrom(string folder)
         {
             string directory = Path.Combine(folder, "Languages", "English", "Keyed");
-            if (!Directory.Exists(directory))
+            foreach ((XmlElement root, string _) in DirectXmlLoader.RootsIn(directory, "LanguageData", "LanguageDatabase"))
             {
-                return;
-            }
-            string[] files = Directory.GetFiles(directory, "*.xml", SearchOption.AllDirectories);
-            Array.Sort(files, StringComparer.Ordinal);
-            foreach (string file in files)
-            {
-                XmlDocument document = new XmlDocument();
-                try
-                {
-                    document.Load(file);
-                }
-                catch (XmlException e)
-                {
-                    Log.Error("LanguageDatabase: could not parse " + file + ": " + e.Message);
-                    continue;
-                }
-                XmlElement root = document.DocumentElement;
-                if (root == null || root.Name != "LanguageData")
-                {
-                    Log.Error("LanguageDatabase: " + file + " has no <LanguageData> root element.");
-                    continue;
-                }
                 foreach (XmlNode child in root.ChildNodes)
                 {
                     if (child is XmlElement entry)
