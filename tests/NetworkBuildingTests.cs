@@ -30,6 +30,9 @@ namespace RimIOT.Tests
             Assert.Equal(3, map.Manager().AllNetworks.Count);
             Assert.Empty(map.MainNetwork().connectedContainers);
             Assert.Equal(3, map.Manager().GetNetworkFor((Building)map.At(4, 6, "RimIOT_InputConnector")).connectedContainers.Count);
+            LayoutMap.Spawn("RimIOT_Cable", new IntVec3(5, 0, 4), map);
+            LayoutMap.Tick(1);
+            Assert.Equal(3, map.MainNetwork().connectedContainers.Count);
         }
 
         [Fact]

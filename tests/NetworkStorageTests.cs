@@ -47,6 +47,9 @@ namespace RimIOT.Tests
             Assert.Contains(new IntVec3(4, 0, 6).GetThingList(map), t => t.def.defName == "MealSimple");
             Assert.DoesNotContain(new IntVec3(4, 0, 4).GetThingList(map), t => t.def.defName == "MealSimple");
             Assert.Equal(3, map.MainNetwork().metadata.totalItemsRebalanced);
+            Thing wood = LayoutMap.Spawn("WoodLog", new IntVec3(4, 0, 6), map, 10);
+            LayoutMap.Tick(600);
+            Assert.Equal(new IntVec3(4, 0, 4), wood.Position);
         }
 
         [Fact]
