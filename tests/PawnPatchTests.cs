@@ -76,6 +76,22 @@ namespace RimIOT.Tests
         }
 
         [Fact]
+        public void ACarryCheckEndsANetworkHaulWhoseCellIsOffTheNetworkOrWhoseInterfaceIsUnpowered()
+        {
+            Map map = Game.Sample(600);
+            Pawn pawn = LayoutMap.Colonist;
+            Thing steel = map.At(13, 3, "Steel");
+            pawn.jobs.StartJob(new Job(JobDefOf.HaulToCell, steel, new IntVec3(2, 0, 2)) { targetC = Interface(map) });
+            Assert.True(Toils_Haul.ErrorCheckForCarry(pawn, steel));
+            Assert.Null(pawn.jobs.curJob);
+            pawn.jobs.StartJob(new Job(JobDefOf.HaulToCell, steel, new IntVec3(4, 0, 4)) { targetC = Interface(map) });
+            Assert.False(Toils_Haul.ErrorCheckForCarry(pawn, steel));
+            CutPower(map);
+            Assert.True(Toils_Haul.ErrorCheckForCarry(pawn, steel));
+            Assert.Equal(JobCondition.Incompletable, pawn.jobs.lastJobEndCondition);
+        }
+
+        [Fact]
         public void StoreSearchPrefersNetworkStorageWhilePowered()
         {
             Map map = Game.Build(OpenStore, 2);
