@@ -63,6 +63,9 @@ namespace RimIOT.Example
                     for (int x = 0; x < block[row].Length; x++)
                         Place(map, block[row][x], new IntVec3(x, 0, height - 1 - row), zones);
                 }
+                // Zones are registered once their cells are all known, before anything is placed on them.
+                foreach (Zone_Stockpile zone in zones.Values) map.zoneManager.RegisterZone(zone);
+                zones.Clear();
             }
             map.FinalizeInit();
             Current.ProgramState = ProgramState.Playing;
@@ -91,18 +94,8 @@ namespace RimIOT.Example
                 case 'Z':
                 case 'Y':
                     if (!zones.TryGetValue(ch, out Zone_Stockpile zone))
-                    {
-                        zone = new Zone_Stockpile { label = "stockpile " + ch };
-                        zones[ch] = zone;
-                        zone.AddCell(cell);
-                        map.zoneManager.RegisterZone(zone);
-                    }
-                    else
-                    {
-                        zone.AddCell(cell);
-                        map.haulDestinationManager.RemoveHaulDestination(zone);
-                        map.haulDestinationManager.AddHaulDestination(zone);
-                    }
+                        zones[ch] = zone = new Zone_Stockpile { label = "stockpile " + ch };
+                    zone.AddCell(cell);
                     break;
             }
         }

@@ -22,8 +22,6 @@ namespace RimIOT.Example
             Map map = LayoutMap.Build(File.ReadAllText(args[0]));
             var manager = map.GetComponent<MapComponent_NetworkManager>();
             Pawn colonist = LayoutMap.Colonist;
-            colonist?.SetFaction(Faction.OfPlayer);
-            LayoutMap.Animal?.SetFaction(Faction.OfPlayer);
 
             LayoutMap.Tick(1);
             Section("Networks after the first tick");
@@ -130,7 +128,7 @@ namespace RimIOT.Example
                 IntVec3 cell = manager.GetNetworkFor(iface).connectedContainers.First().AllSlotCellsList().First();
                 var job = new Job(JobDefOf.HaulToCell, carried, cell) { targetC = iface };
                 pawn.jobs.StartJob(job);
-                bool dropped = pawn.carryTracker.TryDropCarriedThing(pawn.Position, ThingPlaceMode.Near, out Thing result);
+                bool dropped = pawn.carryTracker.TryDropCarriedThing(pawn.Position, ThingPlaceMode.Near, out _);
                 Console.WriteLine($"bound for {cell}; dropped {dropped}; {cell} holds {string.Join(", ", cell.GetThingList(map).Where(t => t.def.EverStorable(false)))}");
                 pawn.jobs.EndCurrentJob(JobCondition.Succeeded);
             }
