@@ -20,6 +20,7 @@ namespace RimIOT.Example
     {
         private static bool loaded;
         public static Pawn Colonist;
+        public static IntVec3 ColonistCell;
         public static Pawn Animal;
 
         public static string FindRoot()
@@ -55,6 +56,7 @@ namespace RimIOT.Example
             var map = new Map(new IntVec3(width, 1, height));
             Current.Game.AddMap(map);
             Colonist = Animal = null;
+            ColonistCell = IntVec3.Invalid;
             var zones = new Dictionary<char, Zone_Stockpile>();
             foreach (string[] block in new[] { ground, top })
             {
@@ -89,7 +91,7 @@ namespace RimIOT.Example
                 case 'w': Spawn("WoodLog", cell, map, 30); break;
                 case 'm': Spawn("MealSimple", cell, map, 5); break;
                 case 'r': Spawn("RawRice", cell, map, 20); break;
-                case '@': Colonist = (Pawn)Spawn("Human", cell, map); break;
+                case '@': ColonistCell = cell; Colonist = (Pawn)Spawn("Human", cell, map); break;
                 case 'a': Animal = (Pawn)Spawn("Dog", cell, map); break;
                 case 'Z':
                 case 'Y':

@@ -37,7 +37,7 @@ namespace RimIOT.Example
 
             Section("Placement of an input connector");
             ThingDef connectorDef = DefDatabase<ThingDef>.GetNamed("RimIOT_InputConnector");
-            foreach (IntVec3 cell in FreeStorageCells(map).Concat(new[] { new IntVec3(10, 0, 2) }))
+            foreach (IntVec3 cell in FreeStorageCells(map).Concat(new[] { LayoutMap.ColonistCell }))
                 Console.WriteLine($"at {cell}: {GenConstruct.CanPlaceBlueprintAt(connectorDef, cell, Rot4.North, map)}");
 
             Section("Power grid overlay");
@@ -134,7 +134,7 @@ namespace RimIOT.Example
             }
 
             Section("Paths to network items");
-            pawn.Position = new IntVec3(12, 0, 4);
+            pawn.Position = LayoutMap.ColonistCell;
             Thing meal = map.listerThings.AllThings.FirstOrDefault(t => t.def.defName == "MealSimple" && t.Spawned);
             if (meal != null)
             {
