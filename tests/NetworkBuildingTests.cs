@@ -28,6 +28,7 @@ namespace RimIOT.Tests
             Assert.Equal(2, map.Manager().AllNetworks.Count);
             LayoutMap.Tick(1);
             Assert.Equal(3, map.Manager().AllNetworks.Count);
+            Assert.Equal(3, map.Manager().AllNetworks.Select(n => n.networkId).Distinct().Count());
             Assert.Empty(map.MainNetwork().connectedContainers);
             Assert.Equal(3, map.Manager().GetNetworkFor((Building)map.At(4, 6, "RimIOT_InputConnector")).connectedContainers.Count);
             LayoutMap.Spawn("RimIOT_Cable", new IntVec3(5, 0, 4), map);

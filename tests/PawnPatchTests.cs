@@ -118,6 +118,7 @@ namespace RimIOT.Tests
             Assert.Equal(10, pawn.carryTracker.TryStartCarry(steel, 10, true));
             Assert.Equal(30, steel.stackCount);
             Assert.Equal(1, map.MainNetwork().metadata.totalItemsTransferred);
+            Assert.Equal(5, pawn.carryTracker.TryStartCarry(steel, 5, true));
             pawn.carryTracker.innerContainer.Remove(pawn.carryTracker.CarriedThing);
             CutPower(map);
             Assert.Equal(0, pawn.carryTracker.TryStartCarry(steel, 10, true));
@@ -134,7 +135,11 @@ namespace RimIOT.Tests
             Assert.Equal(new IntVec3(6, 0, 3), pawn.pather.Destination.Cell);
             pawn.Position = new IntVec3(7, 0, 3);
             Assert.False(Toils_Haul.ErrorCheckForCarry(pawn, steel));
+            Thing held = ThingMaker.MakeThing(steel.def);
+            held.stackCount = 5;
+            pawn.carryTracker.innerContainer.TryAdd(held);
             Assert.Equal(40, pawn.carryTracker.TryStartCarry(steel, -1, true));
+            Assert.Equal(45, pawn.carryTracker.CarriedThing.stackCount);
             Assert.False(steel.Spawned);
             Assert.False(pawn.jobs.curJob.targetC.IsValid);
         }
@@ -203,6 +208,10 @@ namespace RimIOT.Tests
             Assert.True(WorkGiver_DoBill.FindIngredients(bill, LayoutMap.Colonist, map.At(13, 2, "Workbench"), chosen, missing));
             Assert.Equal(NetworkSteel(map), chosen.Single().Thing);
             Assert.Equal(20, chosen.Single().Count);
+            NetworkSteel(map).stackCount = 15;
+            LayoutMap.Spawn("Steel", new IntVec3(1, 0, 5), map, 10);
+            Assert.True(WorkGiver_DoBill.FindIngredients(bill, LayoutMap.Colonist, map.At(13, 2, "Workbench"), chosen, missing));
+            Assert.Equal(new[] { 15, 5 }, chosen.Select(c => c.Count));
             CutPower(map);
             Assert.False(WorkGiver_DoBill.FindIngredients(bill, LayoutMap.Colonist, map.At(13, 2, "Workbench"), chosen, missing));
             Assert.Empty(chosen);

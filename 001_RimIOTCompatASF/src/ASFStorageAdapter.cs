@@ -11,6 +11,7 @@ using RimIOT;
 using RimWorld;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Verse;
 
 namespace RimIOT.Compat.ASF
@@ -46,12 +47,11 @@ namespace RimIOT.Compat.ASF
             // Each cell has a max item count.
             int maxPerCell = _asf.GetMaxItemsForCell(ref cell);
 
-            // The stacking test below takes no cell, so when it passes, the method returns true
-            // whatever cell was asked about.
+            // The stacking test below only looks at stored things in the cell asked about.
             var storedThings = _asf.StoredThings;
 
-            // Try to stack with an existing item
-            if (storedThings.AcceptsForStacking(thing))
+            // Try to stack with an existing item in this cell
+            if (storedThings.Any(t => storedThings.MapPositionOf(t) == cell && t.CanStackWith(thing) && t.stackCount < t.def.stackLimit))
                 return true;
 
             // Count existing items in this specific cell

@@ -176,10 +176,11 @@ namespace RimIOT
 
                 // When two earlier networks are joined by a new cable, the id found first (cables,
                 // then connectors, then interfaces) wins, and WriteNetworkIdToAll overwrites the
-                // others.
+                // others. When a network is split, the first piece keeps its id and the others get
+                // new ones.
                 string netId = FindExistingNetworkId(net);
 
-                if (string.IsNullOrEmpty(netId))
+                if (string.IsNullOrEmpty(netId) || networks.Exists(n => n.networkId == netId))
                 {
                     // "N" formats the GUID as 32 hex digits with no hyphens; the first 12 become
                     // the id.
@@ -573,6 +574,7 @@ namespace RimIOT
                 if (priority > bestPri)
                 {
                     bestPri = priority;
+                    dest = IntVec3.Invalid;
                     bestPartialCell = IntVec3.Invalid;
                     bestPartialDist = float.MaxValue;
                     best = float.MaxValue;

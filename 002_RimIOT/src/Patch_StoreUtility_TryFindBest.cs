@@ -298,9 +298,10 @@ namespace RimIOT
 
                 Building_Interface closestIface = network.FindClosestPoweredInterface(pos, carrier, out float ifaceDist);
                 if (closestIface == null) continue;
-                // The interface distance must beat the best so far before the more costly
-                // reachability test is done.
-                if (ifaceDist >= bestDistSq) continue;
+                // Unless the network holds a higher priority than the best so far, the interface
+                // distance must beat the best so far before the more costly reachability test is
+                // done.
+                if (network.MaxPriority <= bestPri && ifaceDist >= bestDistSq) continue;
                 if (!carrier.CanReach(closestIface.Position, PathEndMode.OnCell, Danger.Some, false, false, TraverseMode.ByPawn)) continue;
 
                 bool foundInThisNetwork = false;
@@ -350,8 +351,8 @@ namespace RimIOT
 
                         // All cells of one network share ifaceDist, so halving only affects later
                         // networks. For example, a joinable stack at ifaceDist 100 records 50, and
-                        // a later network whose interface is 80 away is then skipped at the
-                        // interface-distance check.
+                        // a later network of no higher priority whose interface is 80 away is
+                        // then skipped at the interface-distance check.
                         float cellDist = foundStackable ? ifaceDist * 0.5f : ifaceDist;
                         if (cellDist >= bestDistSq) continue;
 

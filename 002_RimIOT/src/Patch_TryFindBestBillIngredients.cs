@@ -3,9 +3,9 @@
  * WorkGiver_DoBill.TryFindBestBillIngredients that acts only after the vanilla search failed. A
  * network is used only if it holds a def matching some missing ingredient's filter, its closest
  * powered interface to the bill giver lies within the bill's ingredient search radius, and the
- * pawn can reach that interface. For every ingredient still missing, the first usable thing found
- * is appended to chosen and the ingredient is removed from missingIngredients; both are the
- * caller's own lists. The result flips to true once no ingredient is missing.
+ * pawn can reach that interface. For every ingredient still missing, usable things are appended to
+ * chosen until they cover it, and the ingredient is then removed from missingIngredients; both are
+ * the caller's own lists. The result flips to true once no ingredient is missing.
  */
 using HarmonyLib;
 using RimWorld;
@@ -111,6 +111,8 @@ namespace RimIOT
                             var mc = missingIngredients[mi];
                             var filter = mc.filter;
                             var found = false;
+                            // The share of the ingredient that the things chosen so far leave open.
+                            var shareMissing = 1f;
 
                             foreach (var kvp in net.AllIndexedItems)
                             {
@@ -145,22 +147,28 @@ namespace RimIOT
                                         continue;
                                     }
 
-                                    // Takes the required count rounded up, capped by the stack: a
-                                    // requirement of 7.5 on a stack of 20 gives 8, and on a stack
-                                    // of 5 gives 5. In both cases the ingredient is removed as
-                                    // found.
+                                    // Takes the count still required rounded up, capped by what
+                                    // earlier choices leave of the stack: a requirement of 7.5 on a
+                                    // stack of 20 gives 8, and on a stack of 5 gives 5, with the
+                                    // rest looked for in the next things.
                                     float countRequired = mc.CountRequiredOfFor(thing.def, bill.recipe, null);
-                                    int take = Mathf.Min(thing.stackCount, Mathf.CeilToInt(countRequired));
+                                    int take = Mathf.Min(thing.stackCount - chosen.Where(c => c.Thing == thing).Sum(c => c.Count), Mathf.CeilToInt(countRequired * shareMissing));
                                     if (take <= 0)
                                     {
                                         continue;
                                     }
 
                                     chosen.Add(new ThingCount(thing, take, false));
+                                    shareMissing -= take / countRequired;
+                                    if (shareMissing > 0.0001f)
+                                    {
+                                        continue;
+                                    }
+
                                     missingIngredients.RemoveAt(mi);
                                     found = true;
-                                    // Only the first qualifying thing per ingredient is taken; the
-                                    // outer break then leaves the def scan.
+                                    // Once the ingredient is covered, the outer break leaves the
+                                    // def scan.
                                     break;
                                 }
 

@@ -58,11 +58,13 @@ namespace RimIOT
             if (thingToCarry.Spawned)
                 thingToCarry.DeSpawn();
 
+            // Read before the add, which may merge the stack into one already carried.
+            int carriedCount = thingToCarry.stackCount;
             bool success = __instance.innerContainer.TryAdd(thingToCarry, true);
 
             if (success)
             {
-                __result = thingToCarry.stackCount;
+                __result = carriedCount;
             }
             else
             {

@@ -131,10 +131,12 @@ namespace RimIOT
                 carriedThing.DeSpawn(DestroyMode.Vanish);
             }
 
-            // The transfer counter rises by one per carry, not by the number of items.
+            // The transfer counter rises by one per carry, not by the number of items. The count
+            // is read before the add, which may merge the stack into one already carried.
+            int carriedCount = carriedThing.stackCount;
             if (__instance.innerContainer.TryAdd(carriedThing))
             {
-                __result = carriedThing.stackCount;
+                __result = carriedCount;
                 if (network.metadata != null)
                 {
                     network.metadata.totalItemsTransferred += 1;

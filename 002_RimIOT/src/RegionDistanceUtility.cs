@@ -21,6 +21,10 @@ namespace RimIOT
         /// Game tick of the last cache clear; -1 makes the first call clear the cache.
         /// </summary>
         private static int lastCacheTick = -1;
+        /// <summary>
+        /// Map of the cached entries; a call for another map clears the cache.
+        /// </summary>
+        private static Map lastCacheMap;
 
         /// <summary>
         /// Each region hop found by the BFS adds this amount. For example, a depth of 3 gives 36.
@@ -42,11 +46,13 @@ namespace RimIOT
         {
             // 缓存命中
             int tick = GenTicks.TicksGame;
-            // Entries live for one game tick only; the first call in a new tick empties the cache.
-            if (tick != lastCacheTick)
+            // Entries live for one game tick and one map only; the first call in a new tick or on
+            // another map empties the cache.
+            if (tick != lastCacheTick || map != lastCacheMap)
             {
                 distCache.Clear();
                 lastCacheTick = tick;
+                lastCacheMap = map;
             }
 
             // The key holds only the two cells' x and z, with no map.

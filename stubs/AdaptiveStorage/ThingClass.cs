@@ -63,9 +63,6 @@ namespace AdaptiveStorage
 
         public IntVec3 MapPositionOf(Thing thing) => thing.Position;
 
-        public bool AcceptsForStacking(Thing thing) =>
-            things.Exists(t => t.CanStackWith(thing) && t.stackCount < t.def.stackLimit);
-
         public IEnumerator<Thing> GetEnumerator() => things.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
