@@ -30,13 +30,13 @@ namespace RimIOT
         /// 1060 and fetched again at tick 1061.
         /// </summary>
         private const int NETWORK_LOOKUP_TTL_TICKS = 60;
-        private RimWorld.CompPowerTrader cachedPower;
+        private CompPowerTrader cachedPower;
 
         public override void SpawnSetup(Map map, bool respawningAfterLoad)
         {
             base.SpawnSetup(map, respawningAfterLoad);
             // Cache power trader reference (saves GetComp<T>() calls per tick)
-            cachedPower = GetComp<RimWorld.CompPowerTrader>();
+            cachedPower = GetComp<CompPowerTrader>();
         }
 
         /// <summary>

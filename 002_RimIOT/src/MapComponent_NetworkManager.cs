@@ -327,7 +327,7 @@ namespace RimIOT
                     for (int i = 0; i < thingsAtPos.Count; i++)
                     {
                         if (thingsAtPos[i] is Building_Storage storage &&
-                            storage != (Building)connector &&
+                            storage != connector &&
                             storage.GetSlotGroup() != null)
                         {
                             parent = storage;
@@ -380,7 +380,7 @@ namespace RimIOT
                         for (int i = 0; i < thingsAtPos.Count; i++)
                         {
                             if (thingsAtPos[i] is Building_Storage storage &&
-                                storage != (Building)connector &&
+                                storage != connector &&
                                 storage.GetSlotGroup() != null)
                             {
                                 parent = storage;

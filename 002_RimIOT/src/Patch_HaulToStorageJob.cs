@@ -137,9 +137,7 @@ namespace RimIOT
             // space.
             if (destNet != null && __result.count <= 0)
             {
-                var dstPos = __result.targetB.Cell;
-                var destSlot2 = StoreUtility.GetSlotGroup(dstPos, p.Map);
-                if (destSlot2 != null)
+                if (destSlot != null)
                 {
                     int freeSpace = 0;
                     float capacity = p.GetStatValue(StatDefOf.CarryingCapacity);
@@ -147,7 +145,7 @@ namespace RimIOT
                     // stackLimit stays the def's limit when a same-def thing already lies on the
                     // destination cell; otherwise it becomes 99999, leaving free space and
                     // carrying capacity as the caps.
-                    if (p.Map.thingGrid.ThingAt(dstPos, t.def) != null)
+                    if (p.Map.thingGrid.ThingAt(destPos, t.def) != null)
                     {
                         stackLimit = t.def.stackLimit;
                     }
@@ -159,7 +157,7 @@ namespace RimIOT
                     // Sums free space over unforbidden cells, stopping once it reaches stackLimit
                     // or carrying capacity. With no existing stack, a capacity of 100 and three
                     // cells with 75 free each, the loop stops at 150 and the count becomes 150.
-                    foreach (var c in destSlot2.CellsList)
+                    foreach (var c in destSlot.CellsList)
                     {
                         if (!c.IsForbidden(p))
                         {

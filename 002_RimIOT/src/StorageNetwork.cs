@@ -92,7 +92,7 @@ namespace RimIOT
 
                 float dsq = pawnMap != null
                     ? RegionDistanceUtility.EstimateWalkDistanceSq(from, entry.position, pawnMap)
-                    : (float)(from - entry.position).LengthHorizontalSquared;
+                    : (from - entry.position).LengthHorizontalSquared;
 
                 if (dsq < distSq)
                 {
@@ -243,13 +243,11 @@ namespace RimIOT
             SlotGroup group = container?.GetSlotGroup();
             if (group == null) return;
 
-            int count = 0;
             foreach (Thing thing in group.HeldThings)
             {
                 if (thing.def.EverStorable(false))
                 {
                     this.EnqueueForRebalance(thing);
-                    count++;
                 }
             }
         }
@@ -447,14 +445,14 @@ namespace RimIOT
         /// <summary>
         /// Returns the live list or null; a later rebuild replaces it with a new list.
         /// </summary>
-        public System.Collections.Generic.List<Thing> GetThingsOfDef(ThingDef def)
+        public List<Thing> GetThingsOfDef(ThingDef def)
         {
             this.RebuildIndexIfDirty();
             this.itemIndex.TryGetValue(def, out var list);
             return list;
         }
 
-        public IEnumerable<System.Collections.Generic.KeyValuePair<ThingDef, System.Collections.Generic.List<Thing>>> AllIndexedItems
+        public IEnumerable<KeyValuePair<ThingDef, List<Thing>>> AllIndexedItems
         {
             get
             {

@@ -66,7 +66,7 @@ namespace RimIOT
         }
 
         public StoragePriority Priority => Settings.Priority;
-        public StorageSettings Settings => ((IStoreSettingsParent)_parent).GetStoreSettings();
+        public StorageSettings Settings => _parent.GetStoreSettings();
 
         public void Subscribe(System.Action<Thing> onAdded, System.Action<Thing> onRemoved)
         {
