@@ -133,14 +133,14 @@ namespace RimIOT.Compat.ASF
 
             // Strategy 2: use ASF's FreeMapCells property.
             // Pick the one closest to the relative position.
-            float bestFreDistSq = float.MaxValue;
+            float bestFreeDistSq = float.MaxValue;
 
             foreach (var freeCell in _asf.FreeMapCells)
             {
                 float distSq = (relativeTo - freeCell).LengthHorizontalSquared;
-                if (distSq < bestFreDistSq)
+                if (distSq < bestFreeDistSq)
                 {
-                    bestFreDistSq = distSq;
+                    bestFreeDistSq = distSq;
                     cell = freeCell;
                 }
             }

@@ -79,7 +79,7 @@ namespace RimIOT
             Building_Interface bestInterface = null;
             IntVec3 pos = carrier.PositionHeld;
 
-            // 阶段1: 存储网络
+            // 存储网络
             for (int i = 0; i < allNetworks.Count; i++)
             {
                 StorageNetwork network = allNetworks[i];
@@ -172,7 +172,7 @@ namespace RimIOT
             if (bestContainer == null) return true;
 
             // 前置检查
-            bool hasBetterProximity = false;
+            bool betterGroupHasGoodCell = false;
             // The loop below defers to vanilla when a non-network group of strictly higher
             // priority, belonging to the given faction, enabled and accepting t, has at least one
             // good store cell.
@@ -193,13 +193,13 @@ namespace RimIOT
                 {
                     if (StoreUtility.IsGoodStoreCell(c, map, t, carrier, faction))
                     {
-                        hasBetterProximity = true;
+                        betterGroupHasGoodCell = true;
                         break;
                     }
                 }
-                if (hasBetterProximity) break;
+                if (betterGroupHasGoodCell) break;
             }
-            if (hasBetterProximity) return true;
+            if (betterGroupHasGoodCell) return true;
 
             // Reachability of the interface is checked last, after the cheaper tests have already
             // chosen a cell.

@@ -176,9 +176,9 @@ namespace RimIOT
 
 				// The interface nearest the carrier is compared with the reference distance;
 				// networks whose interface is not closer are skipped.
-				Building_Interface iface = network.FindClosestPoweredInterface(carrierPos, carrier, out float specDistSq);
+				Building_Interface iface = network.FindClosestPoweredInterface(carrierPos, carrier, out float ifaceDistSq);
 				if (iface == null) continue;
-				if (specDistSq >= bestDistSq) continue;
+				if (ifaceDistSq >= bestDistSq) continue;
 
 				for (int j = 0; j < accepting.Count; j++)
 				{

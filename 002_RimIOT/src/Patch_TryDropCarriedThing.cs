@@ -209,9 +209,9 @@ namespace RimIOT
             // limit.
             var items = new List<Thing>(puhCarried);
             int placedCount = 0;
-            int maxInventoryAttempts = 8;
+            int maxInventoryPlacements = 8;
 
-            for (int j = 0; j < items.Count && placedCount < maxInventoryAttempts; j++)
+            for (int j = 0; j < items.Count && placedCount < maxInventoryPlacements; j++)
             {
                 Thing thing = items[j];
                 if (thing == null || thing.Destroyed) continue;
@@ -373,7 +373,7 @@ namespace RimIOT
         }
 
         /// <summary>
-        /// Room for the thing in one cell. nonStorable counts the items there whose def is ever
+        /// Room for the thing in one cell. storableCount counts the items there whose def is ever
         /// storable. If any of them can stack with the thing and has room, the free space of those
         /// stacks is returned. Otherwise a whole stack limit is returned while that count is below
         /// the cell's item limit, else 0. Example: steel with limit 75 beside a 40 stack gives 35,
@@ -383,20 +383,20 @@ namespace RimIOT
         {
             var thingsInCell = map.thingGrid.ThingsListAt(cell);
             int cellMax = GridsUtility.GetMaxItemsAllowedInCell(cell, map);
-            int nonStorable = 0;
+            int storableCount = 0;
             int stackSpace = 0;
             for (int i = 0; i < thingsInCell.Count; i++)
             {
                 Thing t = thingsInCell[i];
                 if (!t.def.EverStorable(false)) continue;
-                nonStorable++;
+                storableCount++;
                 if (t.CanStackWith(thing) && t.stackCount < t.def.stackLimit)
                 {
                     stackSpace += t.def.stackLimit - t.stackCount;
                 }
             }
             if (stackSpace > 0) return stackSpace;
-            if (nonStorable < cellMax) return thing.def.stackLimit;
+            if (storableCount < cellMax) return thing.def.stackLimit;
             return 0;
         }
     }

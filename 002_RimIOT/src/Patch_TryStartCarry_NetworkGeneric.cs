@@ -97,17 +97,17 @@ namespace RimIOT
             // A negative count means the whole stack; the amount is then capped by the stack and
             // by free carry space. A count of -1 on a 30-stack with room for 25 gives 25, leaving
             // 5 in storage.
-            var num = count;
-            if (num < 0)
+            var countToPickup = count;
+            if (countToPickup < 0)
             {
-                num = item.stackCount;
+                countToPickup = item.stackCount;
             }
 
-            num = Mathf.Min(num, item.stackCount);
-            num = Mathf.Min(num, __instance.AvailableStackSpace(item.def));
+            countToPickup = Mathf.Min(countToPickup, item.stackCount);
+            countToPickup = Mathf.Min(countToPickup, __instance.AvailableStackSpace(item.def));
 
             // Returning false with 0 skips vanilla and carries nothing.
-            if (num <= 0)
+            if (countToPickup <= 0)
             {
                 __result = 0;
                 return false;
@@ -117,9 +117,9 @@ namespace RimIOT
             // A partial amount is split off into a new thing. Taking the whole stack moves the
             // item itself, which is still on the map and must be despawned before it can go into
             // the container.
-            if (num < item.stackCount)
+            if (countToPickup < item.stackCount)
             {
-                carriedThing = item.SplitOff(num);
+                carriedThing = item.SplitOff(countToPickup);
             }
             else
             {

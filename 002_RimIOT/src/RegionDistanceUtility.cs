@@ -200,9 +200,9 @@ namespace RimIOT
         {
             // Both estimates go through the per-tick cache; comparing squared values gives the
             // same order as comparing the distances.
-            float adjDist = EstimateWalkDistanceSq(pawnPos, ifacePos, map);
-            float dirDist = EstimateWalkDistanceSq(pawnPos, directTarget, map);
-            return adjDist < dirDist;
+            float ifaceDist = EstimateWalkDistanceSq(pawnPos, ifacePos, map);
+            float directDist = EstimateWalkDistanceSq(pawnPos, directTarget, map);
+            return ifaceDist < directDist;
         }
     }
 }
