@@ -82,9 +82,9 @@ namespace RimIOT
                 if (t.Faction != null && t.Faction != Faction.OfPlayer) return true;
                 // The icon plane is 0.8 cells wide, centred on the connector's cell and printed at
                 // the overlay altitude raised by a fixed offset.
-                float altInt = AltitudeLayer.MetaOverlays.AltitudeFor() + 0.03658537f;
+                float altitude = AltitudeLayer.MetaOverlays.AltitudeFor() + Altitudes.AltInc;
                 Vector3 pos = t.Position.ToVector3Shifted();
-                pos.y = altInt;
+                pos.y = altitude;
                 Printer_Plane.PrintPlane(__instance, pos, new Vector2(0.8f, 0.8f),
                     GetConnectorIconMaterial(), 0f, false, null, null, 0.01f, 0f);
                 // Returning false stops the game from also printing the connector.

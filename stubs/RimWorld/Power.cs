@@ -185,6 +185,8 @@ namespace Verse
 
     public static class Altitudes
     {
+        public const float AltInc = 0.03658537f;
+
         public static float AltitudeFor(this AltitudeLayer alt) => (int)alt * 0.3658537f;
     }
 
