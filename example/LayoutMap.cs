@@ -40,7 +40,7 @@ namespace RimIOT.Example
             _ = typeof(HarmonyPatches).Assembly;
             _ = typeof(Compat.ASF.ASFCompatInit).Assembly;
             string root = FindRoot();
-            PlayDataLoader.LoadAllPlayData(Path.Combine(root, "stubs"), Path.Combine(root, "002_RimIOT"), Path.Combine(root, "001_RimIOTCompatASF"));
+            PlayDataLoader.LoadAllPlayData(Path.Combine(root, "stubs"), Path.Combine(root, "RimIOT"), Path.Combine(root, "RimIOTCompatASF"));
         }
 
         public static Map Build(string layoutText)
